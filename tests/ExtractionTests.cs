@@ -27,7 +27,7 @@ using Wordprocessing = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace CocatApp.Tests
 {
-    public class ExtractionTests
+    public class ExtractionTests : IDisposable
     {
         // Over and under ImageFilter's 3000 bytes: only the first may be saved.
         private static readonly byte[] BigPng = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "big.png"));
@@ -35,6 +35,8 @@ namespace CocatApp.Tests
 
         private readonly string _work = Directory.CreateTempSubdirectory("cocat").FullName;
         private string OutDir => Path.Combine(_work, "out");
+
+        public void Dispose() => Directory.Delete(_work, true);
 
         private async Task<MainViewModel> Drop(string input, ExtractionMode mode = ExtractionMode.Both)
         {

@@ -81,7 +81,9 @@ namespace CocatApp.Extractors
                                         string ext = pic.Format.ToString().ToLower();
                                         if (string.IsNullOrEmpty(ext) || ext == "unknown") ext = "png";
                                         
-                                        string savePath = Path.Combine(outDir, $"excel_{sheet.Name}_img_{globalImgIndex}.{ext}");
+                                        // Excel allows < > " | in sheet names, which Windows forbids in file names.
+                                        string safeSheetName = string.Join("_", sheet.Name.Split(Path.GetInvalidFileNameChars()));
+                                        string savePath = Path.Combine(outDir, $"excel_{safeSheetName}_img_{globalImgIndex}.{ext}");
                                         File.WriteAllBytes(savePath, bytes);
                                         globalImgIndex++;
                                     }

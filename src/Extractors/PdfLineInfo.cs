@@ -2,11 +2,6 @@
  * Holds one piece of PDF text together with its vertical position Y and the largest font size
  * found in it.
  */
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
-using CocatApp.Models;
-using CocatApp.Utils;
-
 namespace CocatApp.Extractors
 {
     // 段落の文字列とフォントサイズを保持するための内部クラス

@@ -23,8 +23,7 @@ namespace CocatApp.Utils
         {
             if (!File.Exists(filePath)) return false;
 
-            FileInfo fi = new FileInfo(filePath);
-            return fi.Length >= MinFileSizeBytes;
+            return new FileInfo(filePath).Length >= MinFileSizeBytes;
         }
     }
 }

@@ -197,10 +197,8 @@ namespace CocatApp.ViewModels
             string invalidChars = new string(Path.GetInvalidFileNameChars());
             // Every character that Windows forbids in file names becomes one underscore. Escaping
             // keeps characters such as * ? | and \ literal inside the character class.
-            string safeFileName = System.Text.RegularExpressions.Regex.Replace(
+            return System.Text.RegularExpressions.Regex.Replace(
                 baseFileName, $"[{System.Text.RegularExpressions.Regex.Escape(invalidChars)}]", "_");
-
-            return safeFileName;
         }
 
         private IContentExtractor? GetExtractor(string target)
